@@ -63,8 +63,7 @@ namespace TorsaLin
 
         public static Partition ByPartitionValue(byte partitionValue, EncodingSchemes scheme)
         {
-            // Value 7 passes this check but has no table entry.
-            if (partitionValue < 0 || partitionValue > 7)
+            if (partitionValue < 0 || partitionValue > 6)
             {
                 throw new Exception("Неправильное значение разделителя.");
             }

@@ -541,7 +541,7 @@ namespace TorsaLin
                 // digits give 32 bits.
                 var upper = ulong.Parse(tid.Substring(8, 8), System.Globalization.NumberStyles.HexNumber);
                 epc.Set(upper);
-                var lower = ((uint)tid[5] << 1) & 0b1111;
+                var lower = (Convert.ToUInt32(tid.Substring(5, 1), 16) << 1) & 0b1111;
                 epc.Set(lower, 32);
                 // Clears bits 35–39 so the marker can be added without carrying into higher bits.
                 epc.Reset(35, 5);

@@ -4,7 +4,7 @@
  * their methods and then their properties with one running counter, and fills the hashtables that
  * FindMethod, GetNParams, HasRetVal and CallAsFunc read. The host then finds a method by name,
  * asks for its parameter count and whether it returns a value, and calls it by number through
- * CallAsFunc. The property and enumeration members have empty bodies and return their ref
+ * CallAsFunc, or through CallAsProc when it returns nothing. The property and enumeration members have empty bodies and return their ref
  * arguments unchanged.
  */
 using System;
@@ -15,16 +15,8 @@ using System.Runtime.InteropServices;
 
 namespace TorsaLin
 {
-    [Guid("4f57032f-2cfa-485c-a930-4af9cd7fa8ce"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown), ComVisible(true)]
-    public interface IInitDone
-    {
-        void Init([MarshalAs(UnmanagedType.IDispatch)] Object connection);
-        void GetInfo([MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_VARIANT)] ref Object[] info);
-        void Done();
-    }
-
     [ProgId("VelreMex"), ClassInterface(ClassInterfaceType.None)]
-    public class ExternalComponent : ServicedComponent, IInitDone
+    public class ExternalComponent : ServicedComponent, IInitDone, ILanguageExtender
     {
         /// <summary>
         /// All method tables are keyed by the same running number; numberToRetVal holds entries
@@ -176,7 +168,7 @@ namespace TorsaLin
 
         public void HasRetVal(int methodNum, ref bool retValue)
         {
-            retValue = (bool)numberToRetVal[methodNum];
+            retValue = numberToRetVal.ContainsKey(methodNum);
         }
 
         public void CallAsFunc(int methodNum, [MarshalAs(UnmanagedType.Struct)] ref object retValue, [MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_VARIANT)] ref object[] pParams)
@@ -230,6 +222,7 @@ namespace TorsaLin
 
         public void CallAsProc(int methodNum, [MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_VARIANT)] ref object[] pParams)
         {
+            allMethodInfo[(int)numberToMethodInfoIdx[methodNum]].Invoke(this, pParams);
         }
 
     }

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace TorsaLin
 {
-    public class PrintHtmlFile : ExternalComponent
+    public class PrintHtmlFile : ExternalComponent, IPrintHtmlFile
     {
         private string TemporyDirectory
         {
@@ -88,7 +88,7 @@ namespace TorsaLin
             bitmap.Save(System.IO.Path.Combine(TemporyDirectory, System.IO.Path.GetFileNameWithoutExtension(htmlfile) + ".png"), System.Drawing.Imaging.ImageFormat.Png);
 
             var printlabel = new PrintLabel();
-            var gs1barcode = GS1Standard.CreateGS1Standard(barcode, EncodingSchemes.GS1);
+            var gs1barcode = GS1Standard.CreateGS1Standard(barcode, EncodingSchemes.Sgtin96);
 
             if (tidserialize == 1 && RfidPrintersHelper.ChipSerializationSupport(printername))
             {

@@ -8,7 +8,7 @@ namespace TorsaLin
     /// <summary>
     /// Класс печати переданного байтового массива
     /// </summary>
-    public class PrintImageBytes : ExternalComponent
+    public class PrintImageBytes : ExternalComponent, IPrintImageBytes
     {
         /// <summary>
         /// Конструктор
@@ -76,7 +76,7 @@ namespace TorsaLin
 
             PrintLabel printlabel = new PrintLabel();
 
-            GS1Standard gs1barcode = GS1Standard.CreateGS1Standard(barcode, EncodingSchemes.GS1);
+            GS1Standard gs1barcode = GS1Standard.CreateGS1Standard(barcode, EncodingSchemes.Sgtin96);
 
             using (var ms = new MemoryStream(image))
             {

@@ -7,7 +7,7 @@ namespace TorsaLin
     /// <summary>
     /// Класс печати переданного файла с изображением
     /// </summary>
-    public class PrintImageFile : ExternalComponent
+    public class PrintImageFile : ExternalComponent, IPrintImageFile
     {
         /// <summary>
         /// Конструктор
@@ -75,7 +75,7 @@ namespace TorsaLin
 
             PrintLabel printlabel = new PrintLabel();
 
-            GS1Standard gs1barcode = GS1Standard.CreateGS1Standard(barcode, EncodingSchemes.GS1);
+            GS1Standard gs1barcode = GS1Standard.CreateGS1Standard(barcode, EncodingSchemes.Sgtin96);
 
             if (tidserialize == 1 && RfidPrintersHelper.ChipSerializationSupport(printername))
             {

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace TorsaLin
 {
-    public class PrintXpsFile : ExternalComponent
+    public class PrintXpsFile : ExternalComponent, IPrintXpsFile
     {
         private string TemporyDirectory
         {
@@ -97,7 +97,7 @@ namespace TorsaLin
 
             string imagePath = System.IO.Path.Combine(TemporyDirectory, System.IO.Path.GetFileNameWithoutExtension(xpsfile) + "1.png");
 
-            GS1Standard gs1barcode = GS1Standard.CreateGS1Standard(barcode, EncodingSchemes.GS1);
+            GS1Standard gs1barcode = GS1Standard.CreateGS1Standard(barcode, EncodingSchemes.Sgtin96);
 
             if (tidserialize == 1 && RfidPrintersHelper.ChipSerializationSupport(printername))
             {

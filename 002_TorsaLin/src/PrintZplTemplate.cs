@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 
 namespace TorsaLin
 {
-    public class PrintZplTemplate : ExternalComponent
+    public class PrintZplTemplate : ExternalComponent, IPrintZplTemplate
     {
         private string TemporyDirectory
         {
@@ -105,7 +105,7 @@ namespace TorsaLin
             // Регулярное выражение для выделения параметров шаблона
             Regex regex = new Regex(@"\{(?<key>[^}]+)\}");
 
-            GS1Standard gs1barcode = GS1Standard.CreateGS1Standard(barcode, EncodingSchemes.GS1);
+            GS1Standard gs1barcode = GS1Standard.CreateGS1Standard(barcode, EncodingSchemes.Sgtin96);
 
             if (tidserialize == 1 && RfidPrintersHelper.ChipSerializationSupport(printername))
             {

@@ -1,0 +1,8 @@
+^XA
+^FO40,40^A0N,40,40^FH^FD{name}^FS
+^FO40,100^A0N,30,30^FH^FD{price}^FS
+^RFW,H,,,A^FD{epc}^FS
+^RFR,H,0,12,2^FN1^FS^FH^HV1,,TID:,,L^FS
+^RFR,H,2,12,1^FN2^FS^FH^HV2,,EPC:,_0D_0A,L^FS
+^PQ{count}
+^XZ
