@@ -94,7 +94,10 @@ namespace ZD500R
                 return;
             }
             var number = Directory.GetFiles(jobFolder, "job*.zpl").Length + 1;
-            File.WriteAllText(Path.Combine(jobFolder, "job" + number.ToString("D4") + ".zpl"), zpl);
+            // Written aside and then renamed, so that a reader never sees half a job.
+            var path = Path.Combine(jobFolder, "job" + number.ToString("D4") + ".zpl");
+            File.WriteAllText(path + ".part", zpl);
+            File.Move(path + ".part", path);
             Write(stream, AnswerHostVerifications(zpl));
         }
 

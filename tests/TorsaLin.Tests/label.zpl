@@ -1,0 +1,5 @@
+^XA^FO40,40^A0N,40,40^FH^FD{name}^FS
+^RFW,H,,,A^FD{epc}^FS
+^RFR,H,0,12,2^FN1^FS^FH^HV1,,TID:,,L^FS
+^RFR,H,2,12,1^FN2^FS^FH^HV2,,EPC:,_0D_0A,L^FS
+^PQ{count}^XZ
