@@ -8,13 +8,15 @@
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
 
+# Asks the scheduler itself: a stopped cupsd may linger as a process that nobody reaps.
+running() { lpstat -r 2> /dev/null | grep -q "scheduler is running"; }
 if ! grep -q '^FileDevice Yes' /etc/cups/cups-files.conf; then
   echo 'FileDevice Yes' >> /etc/cups/cups-files.conf
   pkill -x cupsd || true
-  sleep 1
+  for _ in $(seq 50); do running || break; sleep 0.2; done
 fi
-pgrep -x cupsd > /dev/null || cupsd
-for _ in $(seq 50); do lpstat -r > /dev/null 2>&1 && break; sleep 0.2; done
+running || cupsd
+for _ in $(seq 50); do running && break; sleep 0.2; done
 lpadmin -p ZD500R -E -v file:///dev/null -m drv:///sample.drv/zebra.ppd
 lpadmin -p Office -E -v file:///tmp/Office-printer.ps -m drv:///sample.drv/generic.ppd
 

@@ -2,10 +2,10 @@
  * Exposes the component to a COM host through IInitDone and a set of lookup methods keyed by name
  * and number. RegisterExtensionAs must run first: it reflects over the class's interfaces, numbers
  * their methods and then their properties with one running counter, and fills the hashtables that
- * FindMethod, GetNParams, HasRetVal and CallAsFunc read. The host then finds a method by name,
- * asks for its parameter count and whether it returns a value, and calls it by number through
- * CallAsFunc, or through CallAsProc when it returns nothing. The property and enumeration members have empty bodies and return their ref
- * arguments unchanged.
+ * FindMethod, GetNParams, HasRetVal, CallAsFunc and CallAsProc read. The host then finds a method
+ * by name, asks for its parameter count and whether it returns a value, and calls it by number
+ * through CallAsFunc, or through CallAsProc when it returns nothing. The property and enumeration
+ * members have empty bodies and return their ref arguments unchanged.
  */
 using System;
 using System.Collections;
