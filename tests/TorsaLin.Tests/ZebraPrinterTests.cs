@@ -49,8 +49,7 @@ namespace TorsaLin.Tests
                 Assert.Matches("^E2[0-9A-F]{22}$", tags.Single().tid);
 
                 // Without a read-back nothing is awaited; 300 dpi is 12 dots a millimetre.
-                string job = null;
-                Host.ZebraJobs(1, () => Assert.Empty(ZebraPrinter.Print(address, 9100, 1, label, 300, 51, 25, 2, 1, Epc, false, false, false))).ToList().ForEach(j => job = j);
+                var job = Host.ZebraJobs(1, () => Assert.Empty(ZebraPrinter.Print(address, 9100, 1, label, 300, 51, 25, 2, 1, Epc, false, false, false))).Single();
                 Assert.Contains("^PW612", job);
                 Assert.Contains("^FO24,12^XGR:SSGFX000.GRF", job);
             }
