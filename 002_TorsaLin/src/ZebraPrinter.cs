@@ -192,10 +192,10 @@ namespace TorsaLin
                 if (reply[0].Split(',')[1] == "1")
                     throw new Exception("Закончилась бумага");
                 var reply2 = reply[1].Split(',');
-                if (reply2[1] == "1")
-                    new Exception("Поднята головка");
                 if (reply2[2] == "1")
-                    new Exception("Закончилась красящая лента");
+                    throw new Exception("Поднята головка");
+                if (reply2[3] == "1")
+                    throw new Exception("Закончилась красящая лента");
                 if (DebugMessageHandler != null)
                     DebugMessageHandler("Printer command: " + command.Replace("\r\n", "").Replace(" ", ""));
                 byte[] zpl = Encoding.ASCII.GetBytes(command);

@@ -1,5 +1,9 @@
+using System;
 using System.Drawing;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Xunit;
 
@@ -52,6 +56,42 @@ namespace TorsaLin.Tests
                 var job = Host.ZebraJobs(1, () => Assert.Empty(ZebraPrinter.Print(address, 9100, 1, label, 300, 51, 25, 2, 1, Epc, false, false, false))).Single();
                 Assert.Contains("^PW612", job);
                 Assert.Contains("^FO24,12^XGR:SSGFX000.GRF", job);
+            }
+        }
+
+        [Fact]
+        public void JobIsRefusedWhenTheHeadIsUpOrTheRibbonIsOut()
+        {
+            // String 2 of ~HS is mmm,n,o,p,...: o is the head-up flag and p the ribbon-out flag.
+            Assert.Equal("Поднята головка", RefusalFor("001,0,1,0,1,2,6,0,00000000,1,000"));
+            Assert.Equal("Закончилась красящая лента", RefusalFor("001,0,0,1,1,2,6,0,00000000,1,000"));
+        }
+
+        static string RefusalFor(string status2)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var printer = Task.Run(() =>
+                {
+                    using (var client = listener.AcceptTcpClient())
+                    {
+                        var stream = client.GetStream();
+                        stream.Read(new byte[64], 0, 64);
+                        var status = System.Text.Encoding.ASCII.GetBytes("\x02" + "030,0,0,0406,000,0,0,0,000,0,0,0\x03\r\n\x02" + status2 + "\x03\r\n\x02" + "1234,0\x03\r\n");
+                        stream.Write(status, 0, status.Length);
+                        while (stream.Read(new byte[64], 0, 64) > 0) { }
+                    }
+                });
+                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                var refusal = Assert.Throws<Exception>(() => ZebraPrinter.SendZplCommand("127.0.0.1", port, "^XA^FO0,0^FDx^FS^XZ", false));
+                printer.Wait();
+                return refusal.Message;
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
     }
