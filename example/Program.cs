@@ -61,6 +61,10 @@ namespace Example
             Console.WriteLine("extension: " + extensionName);
             var methodNum = 0;
             extender.FindMethod(methodName, ref methodNum);
+            if (methodNum == -1)
+            {
+                throw new MissingMethodException(componentName, methodName);
+            }
             var paramCount = 0;
             extender.GetNParams(methodNum, ref paramCount);
             if (paramCount != args.Length)

@@ -157,8 +157,9 @@ namespace TorsaLin
 
         public void FindMethod([MarshalAs(UnmanagedType.BStr)] string methodName, ref int methodNum)
         {
-            // Before RegisterExtensionAs has run, nameToNumber is null and this line throws.
-            methodNum = (int)nameToNumber[methodName];
+            // Before RegisterExtensionAs has run, nameToNumber is null and this line throws; an
+            // unknown name gives -1.
+            methodNum = nameToNumber.ContainsKey(methodName) ? (int)nameToNumber[methodName] : -1;
         }
 
         public void GetNParams(int methodNum, ref int pParams)

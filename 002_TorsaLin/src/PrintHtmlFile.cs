@@ -102,6 +102,7 @@ namespace TorsaLin
                     printlabel.PrintImage(bitmap, printername, resolution.X, papersize.Width, papersize.Height, leftfiled, topfiled, barcode, epc, false, 1);
                 }
             }
+            bitmap.Dispose();
         }
 
         /// <summary>
@@ -155,6 +156,7 @@ namespace TorsaLin
             var printlabel = new PrintLabel();
 
             printlabel.PrintImage(bitmap, printername, resolution.X, papersize.Width, papersize.Height, printFields.Left, printFields.Top, barcode, epc, false, 1);
+            bitmap.Dispose();
         }
     }
 }

@@ -79,10 +79,11 @@ namespace TorsaLin
             GS1Standard gs1barcode = GS1Standard.CreateGS1Standard(barcode, EncodingSchemes.Sgtin96);
 
             using (var ms = new MemoryStream(image))
+            using (var labelimage = System.Drawing.Image.FromStream(ms))
             {
                 if (tidserialize == 1 && RfidPrintersHelper.ChipSerializationSupport(printername))
                 {
-                    printlabel.PrintImage(System.Drawing.Image.FromStream(ms), printername, resolution.X, papersize.Width, papersize.Height,
+                    printlabel.PrintImage(labelimage, printername, resolution.X, papersize.Width, papersize.Height,
                         printFields.Left, printFields.Top, barcode, gs1barcode.Epc, true, count);
                 }
                 else
@@ -90,7 +91,7 @@ namespace TorsaLin
                     for (int i = 0; i < count; i++)
                     {
                         string epc = EpcSerializer.SerializeByUnixTime(gs1barcode.Epc);
-                        printlabel.PrintImage(System.Drawing.Image.FromStream(ms), printername, resolution.X, papersize.Width, papersize.Height,
+                        printlabel.PrintImage(labelimage, printername, resolution.X, papersize.Width, papersize.Height,
                             printFields.Left, printFields.Top, barcode, epc, false, 1);
                     }
                 }
@@ -144,8 +145,9 @@ namespace TorsaLin
             var printlabel = new PrintLabel();
 
             using (var ms = new MemoryStream(image))
+            using (var labelimage = System.Drawing.Image.FromStream(ms))
             {
-                printlabel.PrintImage(System.Drawing.Image.FromStream(ms), printername, resolution.X, papersize.Width, papersize.Height,
+                printlabel.PrintImage(labelimage, printername, resolution.X, papersize.Width, papersize.Height,
                     printFields.Left, printFields.Top, barcode, epc, false, 1);
             }
         }

@@ -35,6 +35,8 @@ namespace TorsaLin
         public void PrintImage(Image image, string printername, int resolution, int width, int height,
             int leftfield, int topfield, string barcode, string epc, bool tidserialize, int count)
         {
+            // Имя файла изображения не должно выводить его из временного каталога.
+            barcode = string.Join("_", barcode.Split(System.IO.Path.GetInvalidFileNameChars()));
             DrawImage = new Bitmap(image);
 
             if (RfidPrintersHelper.IsRfidPrinter(printername))
@@ -60,6 +62,7 @@ namespace TorsaLin
                     (int)Math.Round(height * 0.254f),
                     leftfield, topfield,
                     epc, tidserialize, false, false);
+                newimage.Dispose();
             }
             else
             {
@@ -76,7 +79,9 @@ namespace TorsaLin
 
                 printdocument.DefaultPageSettings.PaperSize = (System.Drawing.Printing.PaperSize)new PaperSize("Custom", width, height);
                 printdocument.Print();
+                printdocument.Dispose();
             }
+            DrawImage.Dispose();
         }
 
         public string SendZplCommand(string printername, string command)

@@ -101,16 +101,22 @@ namespace TorsaLin
 
             if (tidserialize == 1 && RfidPrintersHelper.ChipSerializationSupport(printername))
             {
-                printlabel.PrintImage(System.Drawing.Image.FromFile(imagePath), printername, resolution.X, papersize.Width, papersize.Height,
-                    printFields.Left, printFields.Top, barcode, gs1barcode.Epc, true, count);
+                using (var image = System.Drawing.Image.FromFile(imagePath))
+                {
+                    printlabel.PrintImage(image, printername, resolution.X, papersize.Width, papersize.Height,
+                        printFields.Left, printFields.Top, barcode, gs1barcode.Epc, true, count);
+                }
             }
             else
             {
                 for (int i = 0; i < count; i++)
                 {
                     string epc = EpcSerializer.SerializeByUnixTime(gs1barcode.Epc);
-                    printlabel.PrintImage(System.Drawing.Image.FromFile(imagePath), printername, resolution.X, papersize.Width, papersize.Height,
-                        printFields.Left, printFields.Top, barcode, epc, false, 1);
+                    using (var image = System.Drawing.Image.FromFile(imagePath))
+                    {
+                        printlabel.PrintImage(image, printername, resolution.X, papersize.Width, papersize.Height,
+                            printFields.Left, printFields.Top, barcode, epc, false, 1);
+                    }
                 }
             }
         }
@@ -175,8 +181,11 @@ namespace TorsaLin
 
             var printlabel = new PrintLabel();
 
-            printlabel.PrintImage(System.Drawing.Image.FromFile(imagePath), printername, resolution.X, papersize.Width, papersize.Height,
-                printFields.Left, printFields.Top, barcode, epc, true, 1);
+            using (var image = System.Drawing.Image.FromFile(imagePath))
+            {
+                printlabel.PrintImage(image, printername, resolution.X, papersize.Width, papersize.Height,
+                    printFields.Left, printFields.Top, barcode, epc, false, 1);
+            }
         }
     }
 }

@@ -63,7 +63,7 @@ namespace TorsaLin
         /// <returns>Ответ от шаблонного принтера</returns>
         public string PrintGoodLabel(string printername, string template, string barcode, string[] keys, string[] values, int count, int tidserialize)
         {
-            if (!RfidPrintersHelper.ChipSerializationSupport(printername))
+            if (tidserialize == 1 && !RfidPrintersHelper.ChipSerializationSupport(printername))
             {
                 throw new COMException("Данный принтер не поддерживает сериализацию по чипу (Read Unique RFID Chip Serialization)");
             }

@@ -249,10 +249,11 @@ namespace TorsaLin
         private static (string tid, string epc)[] ParseResponseData(string responce)
         {
             System.Collections.IEnumerator tester = null;
-            // A match needs TID: with exactly 24 hex digits, then EPC: with 4 to 32 hex digits,
-            // then a carriage return or line feed; each match yields one pair, and a reply without
-            // matches gives an empty array.
-            var pattern = new Regex("TID:(?<TID>[0-9A-F]{24})EPC:(?<EPC>[0-9A-F]{4,32})[\r\n]");
+            // A TID: is exactly 24 hex digits, and an EPC: is 4 to 32 hex digits ended by a carriage
+            // return or line feed. A match is TID then EPC, EPC then TID as the job asks for them,
+            // or either one alone; each match yields one pair, and a reply without matches gives
+            // an empty array.
+            var pattern = new Regex("TID:(?<TID>[0-9A-F]{24})EPC:(?<EPC>[0-9A-F]{4,32})[\r\n]|EPC:(?<EPC>[0-9A-F]{4,32})[\r\n]+(TID:(?<TID>[0-9A-F]{24}))?|TID:(?<TID>[0-9A-F]{24})");
             var returndata = new List<(string tid, string epc)>();
             try
             {
@@ -299,6 +300,7 @@ namespace TorsaLin
                     ms.Write(scan, 0, scan.Length);
                 }
                 img2.UnlockBits(data);
+                img2.Dispose();
                 return ms.ToArray();
             }
         }

@@ -201,14 +201,21 @@ namespace TorsaLin
                 // re-arms the timer.
                 if (this.stream.BaseStream != null)
                 {
-                    this.stream.Flush();
-                    int sizeLog = GetLogSize != null ? GetLogSize() : 0;
-                    // Example: GetLogSize returns 1048576 and the file holds 1200000 bytes, so a
-                    // backup is made and the log restarts; the flush just above means buffered
-                    // text is included in Length.
-                    if (sizeLog > 0 && this.file.Length > sizeLog)
+                    try
                     {
-                        this.CreateBackup();
+                        this.stream.Flush();
+                        int sizeLog = GetLogSize != null ? GetLogSize() : 0;
+                        // Example: GetLogSize returns 1048576 and the file holds 1200000 bytes, so a
+                        // backup is made and the log restarts; the flush just above means buffered
+                        // text is included in Length.
+                        if (sizeLog > 0 && this.file.Length > sizeLog)
+                        {
+                            this.CreateBackup();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // A failed flush or size callback is dropped, and the timer is re-armed.
                     }
                     this.timer = new Timer(new TimerCallback(this.FlushFile), null, 5000, -1);
                 }
@@ -233,6 +240,9 @@ namespace TorsaLin
             }
             catch (Exception)
             {
+                // Without a backup the log is reopened as it is, and the next tick tries again.
+                this.file = new FileStream(this.FileName, FileMode.Append, FileAccess.Write, FileShare.Read);
+                this.stream = new StreamWriter(this.file);
             }
         }
     }

@@ -53,5 +53,25 @@ namespace TorsaLin.Tests
             Assert.Contains(new string('x', 200), File.ReadAllText(Path.ChangeExtension(file, ".bak")));
             Assert.EndsWith("MESSAGE:after backup", File.ReadAllText(file).TrimEnd());
         }
+
+        [Fact]
+        public void LoggingGoesOnWhenTheSizeCallbackOrTheBackupFails()
+        {
+            var file = NewLogFile();
+            var ticks = 0;
+            var log = new ApplicationLog(file) { GetLogSize = () => ++ticks == 1 ? throw new IOException("disk full") : 100 };
+            log.WriteMessage(new string('x', 200));
+            // The backup file is held, so the copy fails.
+            using (new FileStream(Path.ChangeExtension(file, ".bak"), FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                Thread.Sleep(12000);
+            }
+            log.WriteMessage("after failed backup", true);
+            log.Close();
+
+            Assert.True(ticks >= 2);
+            Assert.Contains(new string('x', 200), File.ReadAllText(file));
+            Assert.EndsWith("MESSAGE:after failed backup", File.ReadAllText(file).TrimEnd());
+        }
     }
 }

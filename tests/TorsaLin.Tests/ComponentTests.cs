@@ -116,7 +116,7 @@ namespace TorsaLin.Tests
             {
                 Assert.Equal(new System.Drawing.Size(406, 203), page.Size);
             }
-            Assert.Contains("^FD0000000000123457^FS", Host.ZebraJobs(1, () => Host.Call("PrintXpsFile", "PrintCapitalLabel", Xps, "ZD500R", Label, "12345", "0")).Single());
+            Assert.Contains("^RFW,H,,,A^FD0000000000123457^FS", Host.ZebraJobs(1, () => Host.Call("PrintXpsFile", "PrintCapitalLabel", Xps, "ZD500R", Label, "12345", "0")).Single());
             Assert.StartsWith("%!PS-Adobe", Host.OfficePage(() => Host.Call("PrintXpsFile", "PrintGoodLabel", Xps, "Office", "", Barcode, "1", "0")));
         }
 
@@ -134,6 +134,14 @@ namespace TorsaLin.Tests
             // serials send a job a label and join the replies.
             var replies = Host.Call("PrintZplTemplate", "PrintGoodLabel", "ZD500R", "label.zpl", Barcode, "", "", "2", "0");
             Assert.Equal(2, Regex.Matches(replies, "EPC:302DB6CED400C5[67]").Count);
+
+            // A printer without chip serialization prints with Unix-time serials too.
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Print\\Printers\\Dock CL4NX\\DsSpooler"))
+            {
+                key.SetValue("driverName", "SATO CL4NX 203dpi");
+                key.SetValue("portName", new[] { "IP_127.0.0.1" }, Microsoft.Win32.RegistryValueKind.MultiString);
+            }
+            Assert.Matches("EPC:302DB6CED400C5[67]", Host.Call("PrintZplTemplate", "PrintGoodLabel", "Dock CL4NX", "label.zpl", Barcode, "", "", "1", "0"));
         }
 
         [Fact]

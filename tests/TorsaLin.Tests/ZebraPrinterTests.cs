@@ -51,6 +51,9 @@ namespace TorsaLin.Tests
                 var tags = ZebraPrinter.Print(address, 9100, 1, label, 203, 51, 25, 0, 0, Epc, false, true, true);
                 Assert.Equal(Epc, tags.Single().epc);
                 Assert.Matches("^E2[0-9A-F]{22}$", tags.Single().tid);
+                // Either one read back alone.
+                Assert.Equal((string.Empty, Epc), ZebraPrinter.Print(address, 9100, 1, label, 203, 51, 25, 0, 0, Epc, false, true, false).Single());
+                Assert.Matches("^E2[0-9A-F]{22}$", ZebraPrinter.Print(address, 9100, 1, label, 203, 51, 25, 0, 0, Epc, false, false, true).Single().tid);
 
                 // Without a read-back nothing is awaited; 300 dpi is 12 dots a millimetre.
                 var job = Host.ZebraJobs(1, () => Assert.Empty(ZebraPrinter.Print(address, 9100, 1, label, 300, 51, 25, 2, 1, Epc, false, false, false))).Single();
