@@ -587,21 +587,29 @@ namespace TorsaLin
 
     public class SqlFunctions
     {
+        private static readonly object companyPrefixLock = new object();
+
         [Microsoft.SqlServer.Server.SqlFunction]
         public static string GetHexGtin(string barcode, string companyPrefix)
         {
-            // The prefix handler is process-wide static state; each SQL call overwrites it before
-            // use.
-            GS1Standard.CompanyPrefixHandler = i => companyPrefix;
-            return (GS1Standard.CreateGS1Standard(barcode, EncodingSchemes.Sgtin96) as Sgtin96).GtinHex;
+            // The prefix handler is process-wide static state; each SQL call sets it and uses it
+            // under one lock, so concurrent calls keep their own prefixes.
+            lock (companyPrefixLock)
+            {
+                GS1Standard.CompanyPrefixHandler = i => companyPrefix;
+                return (GS1Standard.CreateGS1Standard(barcode, EncodingSchemes.Sgtin96) as Sgtin96).GtinHex;
+            }
         }
 
         [Microsoft.SqlServer.Server.SqlFunction]
         public static string GetEpcFromBarcode(string barcode, string companyPrefix, string scheme)
         {
-            GS1Standard.CompanyPrefixHandler = i => companyPrefix;
-            var encodingScheme = (EncodingSchemes)(Enum.Parse(typeof(EncodingSchemes), scheme));
-            return GS1Standard.CreateGS1Standard(barcode, encodingScheme).Epc;
+            lock (companyPrefixLock)
+            {
+                GS1Standard.CompanyPrefixHandler = i => companyPrefix;
+                var encodingScheme = (EncodingSchemes)(Enum.Parse(typeof(EncodingSchemes), scheme));
+                return GS1Standard.CreateGS1Standard(barcode, encodingScheme).Epc;
+            }
         }
 
         [Microsoft.SqlServer.Server.SqlFunction]
@@ -657,7 +665,8 @@ namespace TorsaLin
             }
             catch (Exception)
             {
-                return hexGtin;
+                // A GTIN that can't be serialized gives NULL, not itself.
+                return null;
             }
         }
 

@@ -143,8 +143,18 @@ namespace TorsaLin.Tests
             Assert.Equal("1.460123456.0789.12345", SqlFunctions.GetUri("302DB6CED400C54000003039"));
             Assert.Equal("XYZ", SqlFunctions.GetUri("XYZ"));
             Assert.Equal("302DB6CED400C541C0000005", SqlFunctions.SerializeByHexGtin("36DB3B500315", 7, 5));
-            Assert.Equal("36DB3B500315", SqlFunctions.SerializeByHexGtin("36DB3B500315", 7, 0));
+            Assert.Null(SqlFunctions.SerializeByHexGtin("36DB3B500315", 7, 0));
             Assert.True(SqlFunctions.CheckBarcodeDigit("4601234567893"));
+        }
+
+        [Fact]
+        public void ConcurrentSqlCallsKeepTheirOwnCompanyPrefixes()
+        {
+            // Prefix 4601234 is partition 5, so the EPC differs from the 460123456 one.
+            var epcs = new[] { Epc, SqlFunctions.GetEpcFromBarcode("4601234567893", "4601234", "Sgtin96") };
+            Assert.NotEqual(epcs[0], epcs[1]);
+            System.Threading.Tasks.Parallel.For(0, 20000, i =>
+                Assert.Equal(epcs[i % 2], SqlFunctions.GetEpcFromBarcode("4601234567893", i % 2 == 0 ? "460123456" : "4601234", "Sgtin96")));
         }
     }
 }
