@@ -56,7 +56,7 @@ namespace TorsaLin
             {
                 throw new Exception("Неправильная длина префикса компании.");
             }
-            var partition = Partition.GetParition(scheme);
+            var partition = Partition.GetPartition(scheme);
             partition.PartitionValue = (byte)partitionValue;
             return partition;
         }
@@ -67,12 +67,12 @@ namespace TorsaLin
             {
                 throw new Exception("Неправильное значение разделителя.");
             }
-            var partition = Partition.GetParition(scheme);
+            var partition = Partition.GetPartition(scheme);
             partition.PartitionValue = partitionValue;
             return partition;
         }
 
-        private static Partition GetParition(EncodingSchemes scheme)
+        private static Partition GetPartition(EncodingSchemes scheme)
         {
             if (scheme == EncodingSchemes.Sgtin96)
             {

@@ -129,20 +129,20 @@ namespace TorsaLin
 
         protected override void UriDecoding(string uri)
         {
-            var spiltedUri = uri.Split(new char[] { '.' });
-            if (spiltedUri.Length != 3 && spiltedUri.Length != 4)
+            var splitUri = uri.Split(new char[] { '.' });
+            if (splitUri.Length != 3 && splitUri.Length != 4)
             {
                 throw new InvalidUriException();
             }
             try
             {
-                this.filter = Convert.ToByte(spiltedUri[0]);
-                this.companyPrefix = spiltedUri[1];
-                this.indicator = spiltedUri[2].Substring(0, 1);
-                this.itemReference = spiltedUri[2].Substring(1);
-                if (spiltedUri.Length > 3)
+                this.filter = Convert.ToByte(splitUri[0]);
+                this.companyPrefix = splitUri[1];
+                this.indicator = splitUri[2].Substring(0, 1);
+                this.itemReference = splitUri[2].Substring(1);
+                if (splitUri.Length > 3)
                 {
-                    this.serial = spiltedUri[3];
+                    this.serial = splitUri[3];
                 }
                 this.partition = PartitionByPrefix(this.companyPrefix);
             }
@@ -236,7 +236,7 @@ namespace TorsaLin
                 // A 12-digit hex GTIN fills 47 bits: reference, prefix and partition. Filter and
                 // scheme are set above bit 53.
                 epcArr.Set(Convert.ToUInt64(hexGtin, 16), 6);
-                epcArr.Set((ulong)DEFAULT_FILTER, 53);
+                epcArr.Set(DEFAULT_FILTER, 53);
                 epcArr.Set((ulong)EncodingSchemes.Sgtin96, 56);
                 return new Sgtin96(epcArr.ToHexString(), GS1Format.Epc);
             }

@@ -378,7 +378,7 @@ namespace TorsaLin
             tid = tid.ToUpper().Trim();
             if (!tid.StartsWith("E2"))
             {
-                throw new Exception(string.Format(EpcSerializer.NOT_SERIALIZABLE_TID));
+                throw new Exception(EpcSerializer.NOT_SERIALIZABLE_TID);
             }
             var vender = EpcSerializer.GetChipVender(tid);
             var serial = string.Empty;
@@ -394,7 +394,7 @@ namespace TorsaLin
                     serial = EpcSerializer.NxpSerialize(tid);
                     break;
                 default:
-                    throw new Exception(string.Format(EpcSerializer.NOT_SERIALIZABLE_TID));
+                    throw new Exception(EpcSerializer.NOT_SERIALIZABLE_TID);
             }
             return EpcSerializer.Concat(epc, serial);
         }
@@ -422,24 +422,24 @@ namespace TorsaLin
         {
             // A marker placed at bit 35 of the 40-bit serial, above the 35 chip-derived bits; the
             // Alien and NXP paths use 6 and 7.
-            var _4BIT = 5U;
+            var mcs = 5U;
             var modelNumber = GetTagModelNumber(tid);
             var tidArray = new ByteArray(tid);
             if (modelNumber.Equals("160") || modelNumber.Equals("170") || modelNumber.Equals("171"))
             {
-                return EpcSerializer.Monza6(tidArray, _4BIT);
+                return EpcSerializer.Monza6(tidArray, mcs);
             }
             if (modelNumber.Equals("130"))
             {
-                return EpcSerializer.Monza5(tidArray, _4BIT);
+                return EpcSerializer.Monza5(tidArray, mcs);
             }
             if (modelNumber.Equals("100") || modelNumber.Equals("10C") || modelNumber.Equals("105"))
             {
-                return EpcSerializer.Monza4(tidArray, _4BIT);
+                return EpcSerializer.Monza4(tidArray, mcs);
             }
             if (modelNumber.Equals("140") || modelNumber.Equals("150"))
             {
-                return EpcSerializer.MonzaX(tidArray, _4BIT);
+                return EpcSerializer.MonzaX(tidArray, mcs);
             }
             throw new Exception(EpcSerializer.NOT_SERIALIZABLE_TID);
         }
@@ -512,22 +512,22 @@ namespace TorsaLin
 
         private static string AlienSerialize(string tid)
         {
-            var _6BIT = 6U;
+            var mcs = 6U;
             var modelNumber = GetTagModelNumber(tid);
             if (!modelNumber.Equals("414") && !modelNumber.Equals("412"))
             {
                 throw new Exception(EpcSerializer.NOT_SERIALIZABLE_TID);
             }
-            return EpcSerializer.CommonSerialize(tid, _6BIT);
+            return EpcSerializer.CommonSerialize(tid, mcs);
         }
 
         private static string NxpSerialize(string tid)
         {
-            var _7BIT = 7U;
+            var mcs = 7U;
             var modelNumber = GetTagModelNumber(tid);
             if (modelNumber.Equals("80A") || modelNumber.Equals("80B") || modelNumber.Equals("810") || modelNumber.Equals("D12") || modelNumber.Equals("D92"))
             {
-                return EpcSerializer.CommonSerialize(tid, _7BIT);
+                return EpcSerializer.CommonSerialize(tid, mcs);
             }
             if (modelNumber.Equals("806") || modelNumber.Equals("906") || modelNumber.Equals("A06")
                 || modelNumber.Equals("B06") || modelNumber.Equals("C06") || modelNumber.Equals("D06")
@@ -545,7 +545,7 @@ namespace TorsaLin
                 epc.Set(lower, 32);
                 // Clears bits 35–39 so the marker can be added without carrying into higher bits.
                 epc.Reset(35, 5);
-                epc.Set(_7BIT, 35);
+                epc.Set(mcs, 35);
                 return epc.ToHexString();
             }
             throw new Exception(EpcSerializer.NOT_SERIALIZABLE_TID);
@@ -821,7 +821,7 @@ namespace TorsaLin
             }
             catch (Exception ex)
             {
-                throw new Exception($"{"Стандарт GS1 не поддерживает EPC код \""}{epc}\".\n{ex.Message}");
+                throw new Exception($"Стандарт GS1 не поддерживает EPC код \"{epc}\".\n{ex.Message}");
             }
         }
 
@@ -862,8 +862,8 @@ namespace TorsaLin
             int sum = 0;
             for (int i = 0; i < barcode.Length; ++i)
             {
-                // Weights go 3,1,3,… from the rightmost digit. Example: "629104150021" sums to 82,
-                // giving check digit 8.
+                // Weights go 3,1,3,… from the rightmost digit. Example: "629104150021" sums to 57,
+                // giving check digit 3.
                 if (i % 2 == 0)
                 {
                     sum += Convert.ToInt32(barcode.Substring(barcode.Length - i - 1, 1)) * 3;
@@ -873,9 +873,8 @@ namespace TorsaLin
                     sum += Convert.ToInt32(barcode.Substring(barcode.Length - i - 1, 1));
                 }
             }
-            // "+ sum - sum" cancels out, so r is 10 - sum%10; when that is 10 the last character
-            // yields 0.
-            var r = (10 - sum % 10 + sum - sum).ToString();
+            // When 10 - sum%10 is 10, the last character yields 0.
+            var r = (10 - sum % 10).ToString();
             return r.Substring(r.Length - 1, 1);
         }
         #endregion
