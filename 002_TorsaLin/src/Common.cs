@@ -49,7 +49,7 @@ namespace TorsaLin
                     check += Convert.ToInt32(barcode.Substring(barcode.Length - j - 1, 1));
                 }
             }
-            string checksum = (10 - check % 10 + check - check).ToString();
+            string checksum = (10 - check % 10).ToString();
             return checksum.Substring(checksum.Length - 1, 1);
         }
 

@@ -57,7 +57,7 @@ namespace TorsaLin
                 type = GetType();
                 // Получаем все интерфейсы
                 Type[] types = type.GetInterfaces();
-                int expocenum = 0;
+                int memberNumber = 0;
                 foreach (Type interfaceType in types)
                 {
                     // Interfaces added by COM interop and ServicedComponent, and IInitDone itself,
@@ -77,18 +77,18 @@ namespace TorsaLin
                             // Numbers run across interfaces in GetInterfaces order: two methods
                             // and then one property get 0, 1 and 2; a method name repeated in
                             // another interface makes Add throw.
-                            nameToNumber.Add(methodInfoItem.Name, expocenum);
-                            numberToParams.Add(expocenum, methodInfoItem.GetParameters().Length);
+                            nameToNumber.Add(methodInfoItem.Name, memberNumber);
+                            numberToParams.Add(memberNumber, methodInfoItem.GetParameters().Length);
                             if (typeof(void) != methodInfoItem.ReturnType)
-                                numberToRetVal.Add(expocenum, true);
-                            expocenum++;
+                                numberToRetVal.Add(memberNumber, true);
+                            memberNumber++;
                         }
                         // Получаем все свойства интерфейса
                         PropertyInfo[] propertyInfo = interfaceType.GetProperties();
                         foreach (PropertyInfo propertyInfoItem in propertyInfo)
                         {
-                            propertyNameToNumber.Add(propertyInfoItem.Name, expocenum);
-                            expocenum++;
+                            propertyNameToNumber.Add(propertyInfoItem.Name, memberNumber);
+                            memberNumber++;
                         }
                     }
                 }
@@ -103,8 +103,7 @@ namespace TorsaLin
                     propertyNumberToName.Add(kvp.Value, kvp.Key);
                 }
                 allMethodInfo = type.GetMethods();
-                PropertyInfo[] allproperty = type.GetProperties();
-                allPropertyInfo = allproperty;
+                allPropertyInfo = type.GetProperties();
                 foreach (DictionaryEntry kvp in numberToName)
                 {
                     bool resolved = false;
@@ -150,7 +149,7 @@ namespace TorsaLin
         {
             // The caller must pass an array of at least one element; only the first slot is
             // written.
-            info[0] = (Object)1000;
+            info[0] = 1000;
         }
 
         public void Done() { }

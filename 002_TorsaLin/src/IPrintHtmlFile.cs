@@ -12,7 +12,7 @@ namespace TorsaLin
 
         void Print(string htmlfile, string printername, string papername, string barcode, int tidserialize);
 
-        void PrintGoodLabel(string htmlfile, string printername, string papername, string barcode, int leftfiled, int topfiled, int count, int tidserialize);
+        void PrintGoodLabel(string htmlfile, string printername, string papername, string barcode, int leftfield, int topfield, int count, int tidserialize);
 
         void PrintCapitalLabel(string htmlfile, string printername, string papername, string inventorynumber, int encodeascii);
     }

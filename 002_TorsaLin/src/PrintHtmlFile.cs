@@ -6,7 +6,7 @@ namespace TorsaLin
 {
     public class PrintHtmlFile : ExternalComponent, IPrintHtmlFile
     {
-        private string TemporyDirectory
+        private string TemporaryDirectory
         {
             get
             {
@@ -19,9 +19,9 @@ namespace TorsaLin
         /// </summary>
         public PrintHtmlFile()
         {
-            if (!System.IO.Directory.Exists(TemporyDirectory))
+            if (!System.IO.Directory.Exists(TemporaryDirectory))
             {
-                System.IO.Directory.CreateDirectory(TemporyDirectory);
+                System.IO.Directory.CreateDirectory(TemporaryDirectory);
             }
 
             GS1Standard.CompanyPrefixHandler = Common.GetCompanyPrefix;
@@ -66,11 +66,11 @@ namespace TorsaLin
         /// <param name="printername">Печатающее устройство</param>
         /// <param name="papername">Параметры печати</param>
         /// <param name="barcode">Штриход в формате GS1-128</param>
-        /// <param name="leftfiled">Величина левого поля ярлыка</param>
-        /// <param name="topfiled">Величина верхнего поля ярлыка</param>
+        /// <param name="leftfield">Величина левого поля ярлыка</param>
+        /// <param name="topfield">Величина верхнего поля ярлыка</param>
         /// <param name="count">Количество печатей этикетов</param>
         /// <param name="tidserialize">Использовать сериализацию по TID. 0- нет, 1- да </param>
-        public void PrintGoodLabel(string htmlfile, string printername, string papername, string barcode, int leftfiled, int topfiled, int count, int tidserialize)
+        public void PrintGoodLabel(string htmlfile, string printername, string papername, string barcode, int leftfield, int topfield, int count, int tidserialize)
         {
             var resolution = PrinterProperties.GetDefaultPrinterResolution(printername);
             PaperSize papersize;
@@ -85,21 +85,21 @@ namespace TorsaLin
 
             System.Drawing.Size imagesize = new System.Drawing.Size((int)Math.Round(papersize.Width * 96 * 0.01f), (int)Math.Round(papersize.Height * 96 * 0.01f));
             Bitmap bitmap = new HtmlToBitmapConverter().Render(new Uri("file:///" + htmlfile), imagesize);
-            bitmap.Save(System.IO.Path.Combine(TemporyDirectory, System.IO.Path.GetFileNameWithoutExtension(htmlfile) + ".png"), System.Drawing.Imaging.ImageFormat.Png);
+            bitmap.Save(System.IO.Path.Combine(TemporaryDirectory, System.IO.Path.GetFileNameWithoutExtension(htmlfile) + ".png"), System.Drawing.Imaging.ImageFormat.Png);
 
             var printlabel = new PrintLabel();
             var gs1barcode = GS1Standard.CreateGS1Standard(barcode, EncodingSchemes.Sgtin96);
 
             if (tidserialize == 1 && RfidPrintersHelper.ChipSerializationSupport(printername))
             {
-                printlabel.PrintImage(bitmap, printername, resolution.X, papersize.Width, papersize.Height, leftfiled, topfiled, barcode, gs1barcode.Epc, true, count);
+                printlabel.PrintImage(bitmap, printername, resolution.X, papersize.Width, papersize.Height, leftfield, topfield, barcode, gs1barcode.Epc, true, count);
             }
             else
             {
                 for (int i = 0; i < count; i++)
                 {
                     string epc = EpcSerializer.SerializeByUnixTime(gs1barcode.Epc);
-                    printlabel.PrintImage(bitmap, printername, resolution.X, papersize.Width, papersize.Height, leftfiled, topfiled, barcode, epc, false, 1);
+                    printlabel.PrintImage(bitmap, printername, resolution.X, papersize.Width, papersize.Height, leftfield, topfield, barcode, epc, false, 1);
                 }
             }
             bitmap.Dispose();
@@ -130,7 +130,7 @@ namespace TorsaLin
 
             System.Drawing.Size imagesize = new System.Drawing.Size((int)Math.Round(papersize.Width * 96 * 0.01f), (int)Math.Round(papersize.Height * 96 * 0.01f));
             Bitmap bitmap = new HtmlToBitmapConverter().Render(new Uri("file:///" + htmlfile), imagesize);
-            bitmap.Save(System.IO.Path.Combine(TemporyDirectory, System.IO.Path.GetFileNameWithoutExtension(htmlfile) + ".png"), System.Drawing.Imaging.ImageFormat.Png);
+            bitmap.Save(System.IO.Path.Combine(TemporaryDirectory, System.IO.Path.GetFileNameWithoutExtension(htmlfile) + ".png"), System.Drawing.Imaging.ImageFormat.Png);
 
             string epc = String.Empty;
             string barcode = String.Empty;

@@ -9,7 +9,7 @@ namespace TorsaLin
         private System.Drawing.Image DrawImage;
         private static ApplicationLog filelog;
 
-        private string TemporyDirectory
+        private string TemporaryDirectory
         {
             get
             {
@@ -19,14 +19,14 @@ namespace TorsaLin
 
         public PrintLabel()
         {
-            if (!System.IO.Directory.Exists(TemporyDirectory))
+            if (!System.IO.Directory.Exists(TemporaryDirectory))
             {
-                System.IO.Directory.CreateDirectory(TemporyDirectory);
+                System.IO.Directory.CreateDirectory(TemporaryDirectory);
             }
 
             if (filelog == null)
             {
-                filelog =new ApplicationLog(TemporyDirectory + "\\filelog.txt");
+                filelog =new ApplicationLog(TemporaryDirectory + "\\filelog.txt");
             }
 
             ZebraPrinter.DebugMessageHandler=new ZebraPrinter.DebugMessageEvent(WriteDebugMessage);
@@ -53,7 +53,7 @@ namespace TorsaLin
                     gp.DrawImage(DrawImage, 0, 0);
                 }
 
-                newimage.Save(System.IO.Path.Combine(TemporyDirectory, "Изображение для печати (" + barcode + ").png"), System.Drawing.Imaging.ImageFormat.Png);
+                newimage.Save(System.IO.Path.Combine(TemporaryDirectory, "Изображение для печати (" + barcode + ").png"), System.Drawing.Imaging.ImageFormat.Png);
 
                 string ipaddress = ZebraPrinter.GetIPAddress(printername);
                 WriteDebugMessage("Printer address: " + ipaddress);
@@ -66,7 +66,7 @@ namespace TorsaLin
             }
             else
             {
-                DrawImage.Save(System.IO.Path.Combine(TemporyDirectory,
+                DrawImage.Save(System.IO.Path.Combine(TemporaryDirectory,
                     "Изображение для печати (" + barcode + ").png"),
                     System.Drawing.Imaging.ImageFormat.Png);
 
@@ -77,7 +77,7 @@ namespace TorsaLin
                 printdocument.DefaultPageSettings.PrinterResolution.X = resolution;
                 printdocument.DefaultPageSettings.PrinterResolution.Y = resolution;
 
-                printdocument.DefaultPageSettings.PaperSize = (System.Drawing.Printing.PaperSize)new PaperSize("Custom", width, height);
+                printdocument.DefaultPageSettings.PaperSize = new PaperSize("Custom", width, height);
                 printdocument.Print();
                 printdocument.Dispose();
             }

@@ -6,7 +6,7 @@ namespace TorsaLin
 {
     public class PrintXpsFile : ExternalComponent, IPrintXpsFile
     {
-        private string TemporyDirectory
+        private string TemporaryDirectory
         {
             get
             {
@@ -20,9 +20,9 @@ namespace TorsaLin
         public PrintXpsFile()
         {
             GS1Standard.CompanyPrefixHandler = Common.GetCompanyPrefix;
-            if (!System.IO.Directory.Exists(TemporyDirectory))
+            if (!System.IO.Directory.Exists(TemporaryDirectory))
             {
-                System.IO.Directory.CreateDirectory(TemporyDirectory);
+                System.IO.Directory.CreateDirectory(TemporaryDirectory);
             }
         }
 
@@ -87,7 +87,7 @@ namespace TorsaLin
             convertparams.BaseImageName = System.IO.Path.GetFileNameWithoutExtension(xpsfile);
             convertparams.Dpi = resolution.X;
             convertparams.ImageType = Xps2ImgLib.ImageType.Png;
-            convertparams.OutputDir = TemporyDirectory;
+            convertparams.OutputDir = TemporaryDirectory;
             convertparams.StartPage = 1;
             convertparams.EndPage = 1;
             converter.Convert(convertparams);
@@ -95,7 +95,7 @@ namespace TorsaLin
 
             var printlabel = new PrintLabel();
 
-            string imagePath = System.IO.Path.Combine(TemporyDirectory, System.IO.Path.GetFileNameWithoutExtension(xpsfile) + "1.png");
+            string imagePath = System.IO.Path.Combine(TemporaryDirectory, System.IO.Path.GetFileNameWithoutExtension(xpsfile) + "1.png");
 
             GS1Standard gs1barcode = GS1Standard.CreateGS1Standard(barcode, EncodingSchemes.Sgtin96);
 
@@ -149,7 +149,7 @@ namespace TorsaLin
             convertparams.BaseImageName = System.IO.Path.GetFileNameWithoutExtension(xpsfile);
             convertparams.Dpi = resolution.X;
             convertparams.ImageType = Xps2ImgLib.ImageType.Png;
-            convertparams.OutputDir = TemporyDirectory;
+            convertparams.OutputDir = TemporaryDirectory;
             convertparams.StartPage = 1;
             convertparams.EndPage = 1;
             converter.Convert(convertparams);
@@ -177,7 +177,7 @@ namespace TorsaLin
                 epc = "0" + epc;
             }
 
-            string imagePath = System.IO.Path.Combine(TemporyDirectory, System.IO.Path.GetFileNameWithoutExtension(xpsfile) + "1.png");
+            string imagePath = System.IO.Path.Combine(TemporaryDirectory, System.IO.Path.GetFileNameWithoutExtension(xpsfile) + "1.png");
 
             var printlabel = new PrintLabel();
 

@@ -10,7 +10,7 @@ namespace TorsaLin
 {
     public class PrintZplTemplate : ExternalComponent, IPrintZplTemplate
     {
-        private string TemporyDirectory
+        private string TemporaryDirectory
         {
             get
             {
@@ -23,9 +23,9 @@ namespace TorsaLin
         /// </summary>
         public PrintZplTemplate()
         {
-            if (!System.IO.Directory.Exists(TemporyDirectory))
+            if (!System.IO.Directory.Exists(TemporaryDirectory))
             {
-                System.IO.Directory.CreateDirectory(TemporyDirectory);
+                System.IO.Directory.CreateDirectory(TemporaryDirectory);
             }
 
             GS1Standard.CompanyPrefixHandler = Common.GetCompanyPrefix;

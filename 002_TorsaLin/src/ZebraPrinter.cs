@@ -70,7 +70,7 @@ namespace TorsaLin
         /// </summary>
         public static DebugMessageEvent DebugMessageHandler;
 
-        private static string TemporyDirectory { get { return Path.GetTempPath() + "PrintLabel"; } }
+        private static string TemporaryDirectory { get { return Path.GetTempPath() + "PrintLabel"; } }
 
         /// <summary>
         /// Печать с помощью ZPL а.
@@ -116,7 +116,7 @@ namespace TorsaLin
                 string bit1infobase64 = Convert.ToBase64String(BitmapTo1Bpp(label));
                 // The CRC is taken over the base64 text, not the raw bits, and is sent after it as
                 // four upper-case hex digits.
-                ushort crc16 = Calc(Encoding.ASCII.GetBytes(bit1infobase64));
+                ushort crc16 = CalculateCrc16(Encoding.ASCII.GetBytes(bit1infobase64));
                 // The first job sets RFID options and the second sets print width and media
                 // settings. ~DG then stores the graphic as SSGFX000.GRF in printer memory, and the
                 // last job, left open here, places it at the field origin with ^XG.
@@ -142,7 +142,7 @@ namespace TorsaLin
                 }
                 // ^PQ sets the number of copies, and the trailing ^ID job removes the stored
                 // graphic from printer memory.
-                zpl += $"^PQ{count},,,Y^XZ" + $"^XA^IDR:SSGFX000.GRF^XZ";
+                zpl += $"^PQ{count},,,Y^XZ^XA^IDR:SSGFX000.GRF^XZ";
                 // A reply is read only when EPC or TID was requested; otherwise an empty array is
                 // returned.
                 if (returnepc | returntid)
@@ -162,10 +162,10 @@ namespace TorsaLin
 
         /// <summary>
         /// Connects with five-second connect and receive timeouts and checks status with ~HS before
-        /// sending the command as ASCII. When getresponce is true, it collects reply text until the
+        /// sending the command as ASCII. When getresponse is true, it collects reply text until the
         /// printer stops sending.
         /// </summary>
-        public static string SendZplCommand(string address, int port, string command, bool getresponce)
+        public static string SendZplCommand(string address, int port, string command, bool getresponse)
         {
             Socket connect = null;
             try
@@ -181,11 +181,11 @@ namespace TorsaLin
                 }
                 // ~HS returns status strings framed by STX and ETX control characters, which are
                 // removed before the reply is split into lines.
-                string bufa = SendCommand(connect, "~HS").Replace("\x03", "").Replace("\x02", "");
+                string status = SendCommand(connect, "~HS").Replace("\x03", "").Replace("\x02", "");
                 // Проверяем на ошибки.
-                if (bufa.Length == 0)
+                if (status.Length == 0)
                     throw new Exception("Принтер не отвечает");
-                var reply = bufa.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                var reply = status.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                 // A 1 in the second comma-separated field of the first status line aborts with an
                 // out-of-paper error before anything is sent; a reply with fewer fields or lines
                 // throws IndexOutOfRangeException.
@@ -200,11 +200,11 @@ namespace TorsaLin
                     DebugMessageHandler("Printer command: " + command.Replace("\r\n", "").Replace(" ", ""));
                 byte[] zpl = Encoding.ASCII.GetBytes(command);
                 connect.Send(zpl, zpl.Length, SocketFlags.None);
-                if (getresponce)
+                if (getresponse)
                 {
                     int count = 0;
                     StringBuilder receive = new StringBuilder();
-                    byte[] buffera = new byte[32767];
+                    byte[] buffer = new byte[32767];
                     do
                     {
                         try
@@ -213,9 +213,9 @@ namespace TorsaLin
                             // SocketException ends the loop just as a closed connection returning
                             // 0 does.
                             count = 0;
-                            count = connect.Receive(buffera, 0, buffera.Length, SocketFlags.None);
+                            count = connect.Receive(buffer, 0, buffer.Length, SocketFlags.None);
                             if (count > 0)
-                                receive.Append(Encoding.UTF8.GetString(buffera, 0, count));
+                                receive.Append(Encoding.UTF8.GetString(buffer, 0, count));
                         }
                         catch (SocketException) { }
                     }
@@ -241,38 +241,24 @@ namespace TorsaLin
         {
             byte[] sendcommand = Encoding.ASCII.GetBytes(command);
             connect.Send(sendcommand, sendcommand.Length, SocketFlags.None);
-            byte[] buftemp = new byte[32767];
-            int ns = connect.Receive(buftemp, 0, buftemp.Length, SocketFlags.None);
-            return Encoding.UTF8.GetString(buftemp, 0, ns);
+            byte[] buffer = new byte[32767];
+            int count = connect.Receive(buffer, 0, buffer.Length, SocketFlags.None);
+            return Encoding.UTF8.GetString(buffer, 0, count);
         }
 
-        private static (string tid, string epc)[] ParseResponseData(string responce)
+        private static (string tid, string epc)[] ParseResponseData(string response)
         {
-            System.Collections.IEnumerator tester = null;
             // A TID: is exactly 24 hex digits, and an EPC: is 4 to 32 hex digits ended by a carriage
             // return or line feed. A match is TID then EPC, EPC then TID as the job asks for them,
             // or either one alone; each match yields one pair, and a reply without matches gives
             // an empty array.
             var pattern = new Regex("TID:(?<TID>[0-9A-F]{24})EPC:(?<EPC>[0-9A-F]{4,32})[\r\n]|EPC:(?<EPC>[0-9A-F]{4,32})[\r\n]+(TID:(?<TID>[0-9A-F]{24}))?|TID:(?<TID>[0-9A-F]{24})");
             var returndata = new List<(string tid, string epc)>();
-            try
+            foreach (Match match in pattern.Matches(response))
             {
-                if (pattern.IsMatch(responce.ToString()))
-                {
-                    tester = pattern.Matches(responce.ToString()).GetEnumerator();
-                    while (tester.MoveNext())
-                    {
-                        var match = (Match)tester.Current;
-                        returndata.Add((match.Groups["TID"].Value, match.Groups["EPC"].Value));
-                    }
-                }
-                return returndata.ToArray();
+                returndata.Add((match.Groups["TID"].Value, match.Groups["EPC"].Value));
             }
-            finally
-            {
-                if (tester is IDisposable disposable)
-                    disposable.Dispose();
-            }
+            return returndata.ToArray();
         }
 
         /// <summary>
@@ -307,7 +293,7 @@ namespace TorsaLin
 
         // Алгоритм вычисления контрольной суммы
         // англ. CRC - Cyclic redundancy check 
-        private static ushort Calc(byte[] data)
+        private static ushort CalculateCrc16(byte[] data)
         {
             // CRC-16 with polynomial 0x1021 and a starting value of zero; each byte is fed in from
             // its high bit, and there is no final XOR.
